@@ -83,7 +83,9 @@ namespace P09
         /// <returns>Successful finish status.</returns>
         static bool RunWithTimeout(ParameterizedThreadStart threadStart, TimeSpan timeout, object value)
         {
-            var thread = new Thread(threadStart);
+            // A background thread, so on .NET Framework one still stuck in native code does not
+            // keep the process alive after Main ends.
+            var thread = new Thread(threadStart) { IsBackground = true };
             thread.Start(value);
             // Join waits at most timeout. Returning false means the thread is still running, for
             // example stuck in native code.
@@ -92,7 +94,14 @@ namespace P09
             if (!completed)
             {
                 Console.WriteLine("Abort!");
-                thread.DisableComObjectEagerCleanup();
+                try
+                {
+                    thread.DisableComObjectEagerCleanup();
+                }
+                catch (PlatformNotSupportedException)
+                {
+                    // Mono does not support it; the abort below still applies.
+                }
                 // Thread.Abort is supported on .NET Framework. If the thread is inside a native
                 // call, the abort only takes effect once control returns to managed code.
                 thread.Abort();
@@ -135,11 +144,12 @@ namespace P09
             }
             catch (Exception e)
             {
-                // In auto mode every exception is rethrown on the test thread, which then ends.
-                // Its output and score increment are lost for that case.
+                // In auto mode the test thread just ends on any exception: rethrown, it would be
+                // unhandled on the thread and end the whole process. Its output and score
+                // increment are lost for that case.
                 if (auto)
                 {
-                    throw;
+                    return;
                 }
                 Console.WriteLine("ERROR: {0}", e);
                 // AccessViolationException only reaches this catch because of the
@@ -180,7 +190,7 @@ namespace P09
             {
                 if (auto)
                 {
-                    throw;
+                    return;
                 }
                 Console.WriteLine("ERROR: {0}", e);
                 if (e is AccessViolationException || e is BadImageFormatException || e is DllNotFoundException)
@@ -229,7 +239,7 @@ namespace P09
             {
                 if (auto)
                 {
-                    throw;
+                    return;
                 }
                 Console.WriteLine("ERROR: {0}", e);
                 if (e is AccessViolationException || e is BadImageFormatException || e is DllNotFoundException)
