@@ -213,7 +213,6 @@ namespace P09
         static void test_normalise(object param)
         {
             var (input, length, minFactor, maxFactor) = ((int[], int, int, int))param;
-            int[] dllClone = (int[])input.Clone();
             int[] refClone = (int[])input.Clone();
             string inputStr = string.Join(", ", input.Select(x => x.ToString()).ToArray());
 
@@ -224,10 +223,10 @@ namespace P09
                 normalise(input, length, minFactor, maxFactor);
                 string dll_res = string.Join(", ", input.Select(x => x.ToString()).ToArray());
 
-                // The reference runs on dllClone, which was copied before the native call, so it
-                // sees the original values. The name is misleading: refClone is never used.
-                normalise_internal(dllClone, length, minFactor, maxFactor);
-                string ref_res = string.Join(", ", dllClone.Select(x => x.ToString()).ToArray());
+                // The reference runs on refClone, which was copied before the native call, so it
+                // sees the original values.
+                normalise_internal(refClone, length, minFactor, maxFactor);
+                string ref_res = string.Join(", ", refClone.Select(x => x.ToString()).ToArray());
 
                 var statement = $"normalise([{inputStr}], {length}, {minFactor}, {maxFactor})";
                 Console.WriteLine($"{statement,-30}\tDLL: [{dll_res,-10}]\tExpected: [{ref_res,-10}]\tSame: {dll_res.Equals(ref_res)}");
